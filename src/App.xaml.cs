@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VPN_App
+{
+    public partial class App : Application
+    {
+    }
+}
