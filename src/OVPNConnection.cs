@@ -132,7 +132,7 @@ namespace VPN_App
             try
             {
                 string s = on ? $"?ip={VPN_App.Properties.Settings.Default.serverip}" : "";
-                string ip = "https://portal.example/api/geoip/index.php" + s;
+                string ip = VPN_App.Properties.Settings.Default.panel_url + "/api/geoip/index.php" + s;
                 Dictionary<string, string> r = null;
                 using (var client = new WebClient())
                 {
@@ -152,7 +152,7 @@ namespace VPN_App
         {
             using (var client = new WebClient())
             {
-                string url = $"https://portal.example/api/AppController/login";
+                string url = $"{VPN_App.Properties.Settings.Default.panel_url}/api/AppController/login";
 
                 client.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 string buffer = $"email={Uri.EscapeDataString(u ?? "")}&user_pass={Uri.EscapeDataString(p ?? "")}";
