@@ -52,10 +52,9 @@ namespace VPN_App {
                 command = "\"" + tapInstallPath + "\" " + arguments;
                 Console.WriteLine(command);
                 processStartInfo = new ProcessStartInfo(tapInstallPath, arguments);
-                processStartInfo.UseShellExecute = false;
-                processStartInfo.RedirectStandardOutput = true;
-                processStartInfo.RedirectStandardError = true;
-                processStartInfo.CreateNoWindow = true;
+                // Verb is only used through the shell, which can't redirect the output.
+                processStartInfo.UseShellExecute = true;
+                processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 processStartInfo.Verb = "runas";
 
                 // Start the process
@@ -63,25 +62,12 @@ namespace VPN_App {
                 process.StartInfo = processStartInfo;
                 process.Start();
 
-                // Read the process's output
-                string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
-
                 // Wait for the process to exit
                 process.WaitForExit();
                 int exitCode = process.ExitCode;
 
-                // check that if our commands failed!
-                if (error.Length > 0) {
-                    // Any text at all on standard error counts as failure, even when the success
-                    // message also appears on standard output.
-                    throw new Exception(error);
-                }
-
-
-
-                // Check if they are the output from tapinstall
-                if (output.IndexOf("Drivers installed successfully") > -1) {
+                // tapinstall's exit code: 0 installed, 1 installed but a reboot is needed
+                if (exitCode == 0 || exitCode == 1) {
                     // Success!!!!!
 
                 } else {

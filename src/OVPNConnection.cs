@@ -116,7 +116,7 @@ namespace VPN_App
         public void Close()
         {
             try {
-                mng.Dispose();
+                mng?.Dispose();
                 statThread.Abort();
                 var ev = EventWaitHandle.OpenExisting("VpnAppEvent");
                 ev.Set();
@@ -210,13 +210,15 @@ namespace VPN_App
                 {
                     var ip = dd[i]["IP"];
                     PingReply b = await Task.Run(() => p.SendPingAsync(ip));
-                    dd[i]["ping"] = b.RoundtripTime.ToString();
+                    if (b.Status == IPStatus.Success)
+                        dd[i]["ping"] = b.RoundtripTime.ToString();
                 }
                 catch
                 {
                 }
             }
-            dd = dd.OrderBy(dict => { string v; return dict.TryGetValue("ping", out v) ? int.Parse(v) : 0; }).ToArray();
+            p.Dispose();
+            dd = dd.OrderBy(dict => { string v; return dict.TryGetValue("ping", out v) ? int.Parse(v) : int.MaxValue; }).ToArray();
             return dd;
         }
 

@@ -27,6 +27,9 @@ namespace VPN_App
                 App.Main();
             }
             catch (Exception e) { OVPNConnection.KillBeforeStarting(); new MsgBox("Error!",e.Message) { WindowStartupLocation=WindowStartupLocation.CenterScreen }.ShowDialog(); }
+            // openvpn has read the password by now: it goes with the app.
+            if (Configs.authFile != null)
+                File.Delete(Configs.authFile);
         }
 
 
