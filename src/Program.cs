@@ -27,7 +27,7 @@ namespace VPN_App
                 App.Main();
             }
             catch (Exception e) { OVPNConnection.KillBeforeStarting(); new MsgBox("Error!",e.Message) { WindowStartupLocation=WindowStartupLocation.CenterScreen }.ShowDialog(); }
-            // openvpn has read the password by now: it goes with the app.
+            // The auth file holds the password: openvpn has read it, so it goes when the app closes.
             if (Configs.authFile != null)
                 File.Delete(Configs.authFile);
         }
