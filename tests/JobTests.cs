@@ -51,7 +51,7 @@ namespace Tests
         {
             Assert.Equal("success", OVPNConnection.ValidateLogin(User, Pass));
 
-            Assert.Equal(new[] { "127.0.0.2", "127.0.0.3", "203.0.113.1" }, OVPNConnection.GetServerList().Select(s => s["IP"]).OrderBy(ip => ip));
+            Assert.Equal(new[] { "0.0.0.0", "127.0.0.2", "127.0.0.3" }, OVPNConnection.GetServerList().Select(s => s["IP"]).OrderBy(ip => ip));
             Assert.Equal("2027-12-31", Program.userinfo["expiry_date"]);
             Assert.Equal(new[] { User, Pass }, File.ReadAllLines(Configs.authFile));
             Assert.Equal(User, Settings.Default.panel_user);
@@ -90,8 +90,8 @@ namespace Tests
             Assert.Equal(3, sorted.Length);
             var pings = sorted.Take(2).Select(s => int.Parse(s["ping"])).ToArray();
             Assert.Equal(pings.OrderBy(p => p), pings);
-            // 203.0.113.1 doesn't answer: it has no ping and comes last, not first.
-            Assert.Equal("203.0.113.1", sorted[2]["IP"]);
+            // 0.0.0.0 can't be pinged (and sends nothing): it has no ping and comes last, not first.
+            Assert.Equal("0.0.0.0", sorted[2]["IP"]);
             Assert.False(sorted[2].ContainsKey("ping"));
         }
     }
