@@ -15,7 +15,7 @@ namespace VPN_App
 {
     public class OVPNConnection
     {
-        static Dictionary<string, string>[] dd;
+        static Dictionary<string, string>[] servers;
         Thread statThread;
         Manager mng;
         public string lstat;
@@ -164,7 +164,7 @@ namespace VPN_App
                     VPN_App.Properties.Settings.Default.serv_user = u;
                     VPN_App.Properties.Settings.Default.serv_pass = p;
                     Program.userinfo = obj["users_expiry_date"].ToObject<Dictionary<string, string>>();
-                    dd = obj["server"].ToObject<Dictionary<string, string>[]>();
+                    servers = obj["server"].ToObject<Dictionary<string, string>[]>();
                     Configs.setAuth(u,p);
                     return "success";
                 }
@@ -198,28 +198,28 @@ namespace VPN_App
 
         public static Dictionary<string, string>[] GetServerList()
         {
-            return dd;
+            return servers;
         }
 
         public static async Task<Dictionary<string,string>[]> SortByPingAsync()
         {
             Ping p = new Ping();
-            for (int i = 0; i < dd.Length; i++)
+            for (int i = 0; i < servers.Length; i++)
             {
                 try
                 {
-                    var ip = dd[i]["IP"];
+                    var ip = servers[i]["IP"];
                     PingReply b = await Task.Run(() => p.SendPingAsync(ip));
                     if (b.Status == IPStatus.Success)
-                        dd[i]["ping"] = b.RoundtripTime.ToString();
+                        servers[i]["ping"] = b.RoundtripTime.ToString();
                 }
                 catch
                 {
                 }
             }
             p.Dispose();
-            dd = dd.OrderBy(dict => { string v; return dict.TryGetValue("ping", out v) ? int.Parse(v) : int.MaxValue; }).ToArray();
-            return dd;
+            servers = servers.OrderBy(dict => { string v; return dict.TryGetValue("ping", out v) ? int.Parse(v) : int.MaxValue; }).ToArray();
+            return servers;
         }
 
     }
