@@ -42,15 +42,15 @@ namespace VPN_App
 
             foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
             {
-                bool k1 = false, k2 = false;
+                bool hasGateway = false, hasUnicast = false;
                 if (n.OperationalStatus == OperationalStatus.Up && (n.NetworkInterfaceType != NetworkInterfaceType.Loopback))
                 {
                     if (GetIpFromGatewayAddresses(n).Contains(_gatewayIpAddress))
-                        k1 = true;
+                        hasGateway = true;
                     if (GetIpFromUnicastAddresses(n).Contains(_unicastIpAddress))
-                        k2 = true;
+                        hasUnicast = true;
                 }
-                if (k1 || k2)
+                if (hasGateway || hasUnicast)
                     return true;
             }
 
@@ -132,13 +132,13 @@ namespace VPN_App
             try
             {
                 string s = on ? $"?ip={VPN_App.Properties.Settings.Default.serverip}" : "";
-                string ip = VPN_App.Properties.Settings.Default.panel_url + "/api/geoip/index.php" + s;
+                string url = VPN_App.Properties.Settings.Default.panel_url + "/api/geoip/index.php" + s;
                 Dictionary<string, string> r = null;
                 using (var client = new WebClient())
                 {
                     client.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                     r = JsonConvert.DeserializeObject<Dictionary<string, string>>(
-                        client.DownloadString(ip));
+                        client.DownloadString(url));
                     client.Dispose();
                 }
                 return r;
@@ -209,9 +209,9 @@ namespace VPN_App
                 try
                 {
                     var ip = servers[i]["IP"];
-                    PingReply b = await Task.Run(() => p.SendPingAsync(ip));
-                    if (b.Status == IPStatus.Success)
-                        servers[i]["ping"] = b.RoundtripTime.ToString();
+                    PingReply reply = await Task.Run(() => p.SendPingAsync(ip));
+                    if (reply.Status == IPStatus.Success)
+                        servers[i]["ping"] = reply.RoundtripTime.ToString();
                 }
                 catch
                 {
