@@ -94,8 +94,7 @@ namespace VPN_App
             op.StartInfo.Verb = "runas";
             op.StartInfo.WorkingDirectory = System.IO.Directory.GetCurrentDirectory() + "\\Resources\\";
             op.Start();
-            ThreadStart statRef = new ThreadStart(Status);
-            statThread = new Thread(statRef);
+            statThread = new Thread(Status);
             statThread.Start();
         }
 
@@ -120,7 +119,7 @@ namespace VPN_App
                 statThread.Abort();
                 var ev = EventWaitHandle.OpenExisting("VpnAppEvent");
                 ev.Set();
-                op = null; ;
+                op = null;
             }catch (Exception e)
             {
                 Console.WriteLine(e.Message);
