@@ -16,7 +16,7 @@ namespace VPN_App
             message.Text = msg;
         }
 
-        private void LoginBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void OkBtn_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             Close();
         }
