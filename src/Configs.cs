@@ -7,12 +7,12 @@ namespace VPN_App
     {
         public static string tempPath, authFile;
 
-        public static void setFile(string x)
+        public static void setFile(string config)
         {
             if (tempPath == null)
                 tempPath = Path.GetTempFileName().Replace(".tmp", ".ovpn");
-            x = "management 127.0.0.1 8888 \r\n" + x;
-            File.WriteAllText(tempPath, x);
+            config = "management 127.0.0.1 8888 \r\n" + config;
+            File.WriteAllText(tempPath, config);
         }
 
         public static void setAuth(string u, string p)

@@ -30,9 +30,9 @@ namespace VPN_App
             _unicastIpAddress = IPAddress.Parse("10.8.0.0");
         }
 
-        public static void SetFile(string x)
+        public static void SetFile(string config)
         {
-            Configs.setFile(x);
+            Configs.setFile(config);
         }
 
         public bool IsNetworkAvailable()
